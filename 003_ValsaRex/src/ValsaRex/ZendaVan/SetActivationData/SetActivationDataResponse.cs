@@ -1,0 +1,21 @@
+using Newtonsoft.Json;
+
+namespace ValsaRex.ZendaVan.SetActivationData
+{
+    public class SetActivationDataResponse
+    {
+        public const string SetActivationDataCommandName = "SetActivationData";
+
+        [JsonProperty(PropertyName = "Result")]
+        public SetActivationDataResult Result { get; set; }
+        [JsonProperty(PropertyName = "Error")]
+        public string Error { get; set; }
+
+        public enum SetActivationDataResult
+        {
+            Success,
+            Failed,
+            DeviceNotFound
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Newtonsoft.Json;
+using System;
+namespace ValsaRex.ZendaVan.TransferFileToDevice
+{
+    public class TransferFileToDeviceRequest
+    {
+        [JsonProperty(PropertyName = "SourceFilePath")]
+        public string SourceFilePath { get; set; }
+        [JsonProperty(PropertyName = "TargetFilePath")]
+        public string TargetFilePath { get; set; }
+        [JsonProperty(PropertyName = "Asin")]
+        public string Asin { get; set; }
+        [JsonProperty(PropertyName = "Position")]
+        public TimeSpan Position { get; set; }
+        [JsonProperty(PropertyName = "Id")]
+        public string Id { get; set; }
+        [JsonProperty(PropertyName = "ProductId")]
+        public string ProductId { get; set; }
+        [JsonProperty(PropertyName = "Title")]
+        public string Title { get; set; }
+        [JsonProperty(PropertyName = "Duration")]
+        public TimeSpan Duration { get; set; }
+        [JsonProperty(PropertyName = "Author")]
+        public string Author { get; set; }
+    }
+}
