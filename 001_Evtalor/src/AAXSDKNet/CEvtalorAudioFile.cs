@@ -983,7 +983,7 @@ namespace Evtalor.AAXSDKNet
     {
       private readonly CEvtalorAudioFile _audioFile;
       private readonly int _imageIndex;
-      private IEvtalorFrameInfo _frameInfo = null;
+      private IEvtalorFrameInfo _frameInfo = default;
       private bool _frameInfoRead = false;
       public override uint StartTime
       {

@@ -94,7 +94,8 @@ namespace Evtalor.Activation
                 if (stm.Length - stm.Position < size)
                     break;
                 stm.Read(signatures,i* size, size);
-                stm.Seek(pos, SeekOrigin.Current);
+                // Skip the one byte that ends each record.
+                stm.Seek(1, SeekOrigin.Current);
             }
             return signatures;
 
