@@ -162,6 +162,7 @@ namespace ValsaRex
         using System.Runtime.InteropServices;
         using Microsoft.Win32;
         using Newtonsoft.Json;
+        using static ValsaRex.Program;
 
         public class ITunesActivationHelper
         {

@@ -5,7 +5,7 @@ using System.Text;
 using Evtalor.Logging;
 using Newtonsoft.Json;
 
-namespace ValsaRex.ZendaVan
+namespace ValsaRex.EvtalorReadyDevices
 {
     public class EvtalorAAFile
     {

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 
-namespace ValsaRex.ZendaVan
+namespace ValsaRex.EvtalorReadyDevices
 {
     public class EvtalorReadyDeviceTitle
     {
@@ -28,7 +28,7 @@ namespace ValsaRex.ZendaVan
         public bool PlayedThroughEnd { get; set; }
     }
 
-    public class ZendaVantorageInfoBase
+    public class EvtalorReadyDeviceStorageInfoBase
     {
         [JsonProperty(PropertyName = "TotalSpace")]
         public long TotalSpace { get; set; }
@@ -40,7 +40,7 @@ namespace ValsaRex.ZendaVan
         public string Path { get; set; }
     }
 
-    public class ZendaVantorageInfo : ZendaVantorageInfoBase
+    public class EvtalorReadyDeviceStorageInfo : EvtalorReadyDeviceStorageInfoBase
     {
         [JsonProperty(PropertyName = "TitlesList")]
         public List<EvtalorReadyDeviceTitle> TitlesList { get; set; }
@@ -49,7 +49,7 @@ namespace ValsaRex.ZendaVan
     public class EvtalorReadyDeviceInfo
     {
         [JsonProperty(PropertyName = "StorageList")]
-        public List<ZendaVantorageInfo> StorageList { get; set; }
+        public List<EvtalorReadyDeviceStorageInfo> StorageList { get; set; }
         [JsonProperty(PropertyName = "ActivationData", NullValueHandling = NullValueHandling.Ignore)]
         public Byte[] ActivationData { get; set; }
         [JsonProperty(PropertyName = "DeviceId", NullValueHandling = NullValueHandling.Ignore)]

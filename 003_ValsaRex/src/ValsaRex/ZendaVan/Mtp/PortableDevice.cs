@@ -5,10 +5,10 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using PortableDeviceApiLib;
 using Evtalor.Logging;
-using ValsaRex.ZendaVan.TransferFileToDevice;
-using ValsaRex.ZendaVan.CancelTransfer;
+using ValsaRex.EvtalorReadyDevices.TransferFileToDevice;
+using ValsaRex.EvtalorReadyDevices.CancelTransfer;
 
-namespace ValsaRex.ZendaVan.Mtp
+namespace ValsaRex.EvtalorReadyDevices.Mtp
 {
     public class PortableDevice
     {
@@ -355,7 +355,7 @@ namespace ValsaRex.ZendaVan.Mtp
                 var folder = f as PortableDeviceRootFolder;
                 if (folder == null || folder.Capacity == 0)
                     continue;
-                var storageInfo = new ZendaVantorageInfo
+                var storageInfo = new EvtalorReadyDeviceStorageInfo
                 {
                     Name = f.Name,
                     TotalSpace = (long)folder.Capacity,
@@ -381,7 +381,7 @@ namespace ValsaRex.ZendaVan.Mtp
                     }
                 }
                 if (deviceInfo.StorageList == null)
-                    deviceInfo.StorageList = new List<ZendaVantorageInfo>();
+                    deviceInfo.StorageList = new List<EvtalorReadyDeviceStorageInfo>();
                 deviceInfo.StorageList.Add(storageInfo);
             }
             return true;
@@ -492,13 +492,13 @@ namespace ValsaRex.ZendaVan.Mtp
             return GetChildFolder(content, objectID, properties, childPath, create);
         }
 
-        public ZendaVantorageInfo GetStorageInfo(string path)
+        public EvtalorReadyDeviceStorageInfo GetStorageInfo(string path)
         {
             var deviceInfo = new EvtalorReadyDeviceInfo();
             GetDeviceInfo(deviceInfo);
             if (deviceInfo.StorageList != null)
             {
-                foreach (ZendaVantorageInfo storageInfo in deviceInfo.StorageList)
+                foreach (EvtalorReadyDeviceStorageInfo storageInfo in deviceInfo.StorageList)
                 {
                     // Matches by prefix of the storage object id, so the first storage whose id
                     // begins the path wins.

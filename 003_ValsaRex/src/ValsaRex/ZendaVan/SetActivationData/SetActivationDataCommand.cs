@@ -1,11 +1,11 @@
 using Evtalor.Logging;
-using ValsaRex.ZendaVan.Mtp;
+using ValsaRex.EvtalorReadyDevices.Mtp;
 using Newtonsoft.Json;
 using System;
 using System.IO;
 using Path = System.IO.Path;
 
-namespace ValsaRex.ZendaVan.SetActivationData
+namespace ValsaRex.EvtalorReadyDevices.SetActivationData
 {
     public class SetActivationDataCommand : ICommandInterface
     {

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 
-namespace ValsaRex.ZendaVan.SetActivationData
+namespace ValsaRex.EvtalorReadyDevices.SetActivationData
 {
     public class SetActivationDataRequest
     {

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace ValsaRex.ZendaVan.SetActivationData
+namespace ValsaRex.EvtalorReadyDevices.SetActivationData
 {
     public class SetActivationDataResponse
     {

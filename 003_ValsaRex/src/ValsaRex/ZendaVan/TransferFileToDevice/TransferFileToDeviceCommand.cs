@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 using Evtalor.Logging;
-using ValsaRex.ZendaVan.CancelTransfer;
-using ValsaRex.ZendaVan.GetEvtalorReadyDeviceInfo;
-using ValsaRex.ZendaVan.Mtp;
+using ValsaRex.EvtalorReadyDevices.CancelTransfer;
+using ValsaRex.EvtalorReadyDevices.GetEvtalorReadyDeviceInfo;
+using ValsaRex.EvtalorReadyDevices.Mtp;
 using Newtonsoft.Json;
 using Path = System.IO.Path;
 
-namespace ValsaRex.ZendaVan.TransferFileToDevice
+namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
 {
     public class TransferFileToDeviceCommand : ICommandInterface
     {
@@ -236,7 +236,7 @@ namespace ValsaRex.ZendaVan.TransferFileToDevice
                 }
 
                 var fileInfo = new FileInfo(transferFileToDeviceRequest.SourceFilePath);
-                ZendaVantorageInfo storageInfo = new ZendaVantorageInfo
+                EvtalorReadyDeviceStorageInfo storageInfo = new EvtalorReadyDeviceStorageInfo
                 {
                     Path = transferFileToDeviceRequest.TargetFilePath,
                 };
@@ -309,7 +309,7 @@ namespace ValsaRex.ZendaVan.TransferFileToDevice
                         ", src file - " + transferFileToDeviceRequest.SourceFilePath +
                         ", target file - " + transferFileToDeviceRequest.TargetFilePath + " to MSC device succeeded.");
 
-                    response.Storage = new ZendaVantorageInfoBase()
+                    response.Storage = new EvtalorReadyDeviceStorageInfoBase()
                     {
                         Path = System.IO.Path.GetPathRoot(transferFileToDeviceRequest.TargetFilePath),
                     };

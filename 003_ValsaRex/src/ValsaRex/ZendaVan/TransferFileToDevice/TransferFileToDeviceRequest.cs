@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using System;
-namespace ValsaRex.ZendaVan.TransferFileToDevice
+namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
 {
     public class TransferFileToDeviceRequest
     {

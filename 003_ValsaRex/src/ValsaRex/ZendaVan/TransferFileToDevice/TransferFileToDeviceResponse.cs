@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace ValsaRex.ZendaVan.TransferFileToDevice
+namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
 {
     public class TransferFileToDeviceResponse
     {
@@ -9,7 +9,7 @@ namespace ValsaRex.ZendaVan.TransferFileToDevice
         [JsonProperty(PropertyName = "Result")]
         public TransferFileToDeviceResult Result { get; set; }
         [JsonProperty(PropertyName = "Storage", NullValueHandling = NullValueHandling.Ignore)]
-        public ZendaVantorageInfoBase Storage { get; set; }
+        public EvtalorReadyDeviceStorageInfoBase Storage { get; set; }
         [JsonProperty(PropertyName = "Path", NullValueHandling = NullValueHandling.Ignore)]
         public string Path { get; set; }
         [JsonProperty(PropertyName = "FileSize", NullValueHandling = NullValueHandling.Ignore)]
