@@ -21,9 +21,12 @@ namespace Stubs
 
         public string DataPath(string objectId) => Path.Combine(Folder, "data", objectId);
 
+        // Replaces the file whole, so a reader never sees it half written.
         public void Save()
         {
-            File.WriteAllText(Path.Combine(Folder, "device.json"), JsonConvert.SerializeObject(this, Formatting.Indented));
+            var file = Path.Combine(Folder, "device.json");
+            File.WriteAllText(file + ".new", JsonConvert.SerializeObject(this, Formatting.Indented));
+            File.Replace(file + ".new", file, null);
         }
     }
 

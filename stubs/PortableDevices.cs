@@ -131,16 +131,22 @@ namespace PortableDeviceApiLib
 
         public DeviceContent(string deviceId) { _deviceId = deviceId; }
 
+        // Reads the device's objects, under the device file lock.
+        private T Read<T>(Func<AttachedDevice, T> read)
+        {
+            lock (AttachedDevices.Sync)
+                return read(AttachedDevices.Find(_deviceId) ?? throw new COMException("The device is not attached", NotFound));
+        }
+
         // Runs a change on the device's objects and saves them, under the device file lock.
         private T Change<T>(Func<AttachedDevice, T> change)
         {
-            lock (AttachedDevices.Sync)
+            return Read(device =>
             {
-                var device = AttachedDevices.Find(_deviceId) ?? throw new COMException("The device is not attached", NotFound);
                 var result = change(device);
                 device.Save();
                 return result;
-            }
+            });
         }
 
         private static DeviceObject Get(AttachedDevice device, string objectId)
@@ -150,7 +156,7 @@ namespace PortableDeviceApiLib
 
         public void EnumObjects(uint dwFlags, string pszParentObjectID, IPortableDeviceValues pFilter, out IEnumPortableDeviceObjectIDs ppenum)
         {
-            ppenum = new ObjectIds(Change(d => d.Objects.Where(o => o.ParentId == pszParentObjectID).Select(o => o.Id).ToList()));
+            ppenum = new ObjectIds(Read(d => d.Objects.Where(o => o.ParentId == pszParentObjectID).Select(o => o.Id).ToList()));
         }
 
         public void Properties(out IPortableDeviceProperties ppProperties)
@@ -160,14 +166,14 @@ namespace PortableDeviceApiLib
 
         public void GetSupportedProperties(string pszObjectID, out IPortableDeviceKeyCollection ppKeys)
         {
-            ppKeys = new KeyCollection { Keys = Change(d => Get(d, pszObjectID).Properties.Keys.ToList()) };
+            ppKeys = new KeyCollection { Keys = Read(d => Get(d, pszObjectID).Properties.Keys.ToList()) };
         }
 
         public void GetValues(string pszObjectID, IPortableDeviceKeyCollection pKeys, out IPortableDeviceValues ppValues)
         {
             var keys = ((KeyCollection)pKeys).Keys;
             var values = new PortableDeviceTypesLib.PortableDeviceValuesClass();
-            foreach (var property in Change(d => Get(d, pszObjectID).Properties).Where(p => keys.Contains(p.Key)))
+            foreach (var property in Read(d => Get(d, pszObjectID).Properties).Where(p => keys.Contains(p.Key)))
                 values.Values[property.Key] = property.Value;
             ppValues = values;
         }
@@ -211,7 +217,7 @@ namespace PortableDeviceApiLib
 
         public void CreateObjectWithPropertiesAndData(IPortableDeviceValues pValues, out IStream ppData, ref uint pdwOptimalWriteBufferSize, ref string ppszCookie)
         {
-            var folder = Change(d => d.Folder);
+            var folder = Read(d => d.Folder);
             ppData = new ObjectDataStream(this, pValues, Path.Combine(folder, "data", Guid.NewGuid().ToString("N") + ".part"));
             pdwOptimalWriteBufferSize = 64 * 1024;
         }

@@ -18,12 +18,57 @@ namespace Evtalor.Tests
 
         static string Line(string command, object request) => Json(new Dictionary<string, string> { [command] = request as string ?? Json(request) });
 
-        static string ReadProgress(string fifo)
+        public static string ReadProgress(string fifo)
         {
             // opens once the transfer writes its progress, which waits for this reader
             var reader = Task.Run(() => File.ReadAllText(fifo));
             Assert.True(reader.Wait(30000));
             return reader.Result;
+        }
+
+        /// <summary>
+        /// Starts the helper as the desktop app does and reads its status line.
+        /// </summary>
+        public static Process StartHelper()
+        {
+            var helper = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValsaRex.exe"))
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            });
+            Assert.Equal("{\"CurrentStatus\":\"Initialized\"}", helper.StandardOutput.ReadLine());
+            return helper;
+        }
+
+        public static void Send(Process helper, string command, object request)
+        {
+            helper.StandardInput.WriteLine(Line(command, request));
+            helper.StandardInput.Flush();
+        }
+
+        public static JObject Reply(Process helper) => JObject.Parse((string)JObject.Parse(helper.StandardOutput.ReadLine())["Response"]);
+
+        /// <summary>
+        /// Starts a transfer whose progress file is a FIFO, so that the transfer waits at its
+        /// next progress report, cancels it while it waits, and gives the transfer's reply.
+        /// </summary>
+        public static JObject CancelWhileTransferring(Process helper, object transfer, string asin)
+        {
+            Directory.CreateDirectory(LocalFolder);
+            var progress = Path.Combine(LocalFolder, asin + ".transfer");
+            Process.Start("mkfifo", progress).WaitForExit();
+            try
+            {
+                Send(helper, "TransferFileToDeviceResponse", transfer);
+                Assert.StartsWith("6", ReadProgress(progress));
+                Send(helper, "CancelTransfer", new { Asin = asin });
+                Assert.Equal(0, (int)Reply(helper)["Result"]);
+                Assert.InRange(int.Parse(ReadProgress(progress)), 12, 94);
+                return Reply(helper);
+            }
+            finally
+            {
+                File.Delete(progress);
+            }
         }
 
         [Fact]
@@ -33,27 +78,10 @@ namespace Evtalor.Tests
             var source = Path.Combine(folder, "book.aax");
             File.WriteAllBytes(source, new byte[16 * 256 * 1024]);
             var target = Path.Combine(folder, "device", "book.aax");
-            Directory.CreateDirectory(LocalFolder);
-            var progress = Path.Combine(LocalFolder, "B0CANCEL.transfer");
-            Process.Start("mkfifo", progress).WaitForExit();
-            var helper = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValsaRex.exe"))
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-            });
+            var helper = StartHelper();
             try
             {
-                Assert.Equal("{\"CurrentStatus\":\"Initialized\"}", helper.StandardOutput.ReadLine());
-                helper.StandardInput.WriteLine(Line("TransferFileToDeviceResponse", new { SourceFilePath = source, TargetFilePath = target, Asin = "B0CANCEL" }));
-                helper.StandardInput.Flush();
-                Assert.StartsWith("6", ReadProgress(progress));
-
-                // the transfer now waits to report its next chunk
-                helper.StandardInput.WriteLine(Line("CancelTransfer", new { Asin = "B0CANCEL" }));
-                helper.StandardInput.Flush();
-                Assert.Equal(0, (int)JObject.Parse((string)JObject.Parse(helper.StandardOutput.ReadLine())["Response"])["Result"]);
-                Assert.InRange(int.Parse(ReadProgress(progress)), 12, 94);
-
-                var transfer = JObject.Parse((string)JObject.Parse(helper.StandardOutput.ReadLine())["Response"]);
+                var transfer = CancelWhileTransferring(helper, new { SourceFilePath = source, TargetFilePath = target, Asin = "B0CANCEL" }, "B0CANCEL");
                 Assert.Equal(2, (int)transfer["Result"]);
                 Assert.False(File.Exists(target));
 
@@ -64,7 +92,6 @@ namespace Evtalor.Tests
             finally
             {
                 if (!helper.HasExited) helper.Kill();
-                File.Delete(progress);
             }
         }
 

@@ -104,16 +104,16 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
 
         private static string GetObjectIdFromPath(string path)
         {
-            // Expects the storage\parent\object form built in GetDeviceInfo and returns element 1.
-            // A path with no separator throws IndexOutOfRange.
+            // Expects the storage\parent\object form built in GetDeviceInfo and returns the last
+            // element, the object's id.
             string[] stringArray1 = path.Split(System.IO.Path.DirectorySeparatorChar);
-            string stringPID = stringArray1[1];
+            string stringPID = stringArray1[stringArray1.Length - 1];
             return stringPID;
         }
 
         public void DeleteFile(string path)
         {
-            // Element 1 of the path is passed as the object to delete.
+            // The last element of the path is passed as the object to delete.
             var stringPID = GetObjectIdFromPath(path);
 
             _device.Content(out IPortableDeviceContent pContent);
@@ -624,7 +624,7 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
                 if (!string.IsNullOrEmpty(copiedObjectId))
                 {
                     // The returned id has the same storage, parent and object form that
-                    // GetObjectIdFromPath splits, so the element at index 1 is the parent id.
+                    // GetObjectIdFromPath splits, so its last element is the object's id.
                     objectId = $"{parts[0]}{System.IO.Path.DirectorySeparatorChar}{parentId}{System.IO.Path.DirectorySeparatorChar}{copiedObjectId}";
                     properties.GetSupportedProperties(copiedObjectId, out IPortableDeviceKeyCollection keys);
                     properties.GetValues(copiedObjectId, keys, out IPortableDeviceValues values);
