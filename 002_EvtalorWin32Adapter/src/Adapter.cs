@@ -218,8 +218,7 @@ namespace EvtalorWin32Adapter
 
                 if (activation == null)
                 {
-                    return Task.FromException(
-                        new Exception("Unable to activate the device. Activation Data is null."));
+                    throw new Exception("Unable to activate the device. Activation Data is null.");
                 }
 
                 var activationBase64 = Convert.ToBase64String(activation);
@@ -407,14 +406,14 @@ namespace EvtalorWin32Adapter
                             if (isSupportedMTPDevice(vendorId, deviceRequest.productId))
                             {
                                 if (isSameProductIdAndVendorId(vendorId, deviceRequest.productId, device.Id)) {
-                                    var mtpResult = GetDeviceInformationMTP(device, vendorId);
+                                    var mtpResult = await GetDeviceInformationMTP(device, vendorId);
                                     if (mtpResult != null)
                                         return mtpResult;
                                 }
                             }
                             else
                             {
-                                var mscResult = GetDeviceInformationMSC(device, deviceRequest);
+                                var mscResult = await GetDeviceInformationMSC(device, deviceRequest);
                                 if (mscResult != null)
                                     return mscResult;
                             }

@@ -1,8 +1,8 @@
 using ValsaRex.EvtalorReadyDevices;
 using System.Collections.Generic;
 using Windows.Storage;
-using static ValsaRex.EvtalorReadyDevices.GetEvtalorReadyDeviceInfo;
-using static ValsaRex.EvtalorReadyDevices.GetDeviceVidAndPid;
+using ValsaRex.EvtalorReadyDevices.GetEvtalorReadyDeviceInfo;
+using ValsaRex.EvtalorReadyDevices.GetDeviceVidAndPid;
 
 namespace EvtalorWin32Adapter
 {

@@ -18,7 +18,7 @@ namespace Evtalor.Tests
 
         static string Line(string command, object request) => Json(new Dictionary<string, string> { [command] = request as string ?? Json(request) });
 
-        public static string ReadProgress(string fifo)
+        internal static string ReadProgress(string fifo)
         {
             // opens once the transfer writes its progress, which waits for this reader
             var reader = Task.Run(() => File.ReadAllText(fifo));
@@ -29,7 +29,7 @@ namespace Evtalor.Tests
         /// <summary>
         /// Starts the helper as the desktop app does and reads its status line.
         /// </summary>
-        public static Process StartHelper()
+        internal static Process StartHelper()
         {
             var helper = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValsaRex.exe"))
             {
@@ -39,19 +39,19 @@ namespace Evtalor.Tests
             return helper;
         }
 
-        public static void Send(Process helper, string command, object request)
+        internal static void Send(Process helper, string command, object request)
         {
             helper.StandardInput.WriteLine(Line(command, request));
             helper.StandardInput.Flush();
         }
 
-        public static JObject Reply(Process helper) => JObject.Parse((string)JObject.Parse(helper.StandardOutput.ReadLine())["Response"]);
+        internal static JObject Reply(Process helper) => JObject.Parse((string)JObject.Parse(helper.StandardOutput.ReadLine())["Response"]);
 
         /// <summary>
         /// Starts a transfer whose progress file is a FIFO, so that the transfer waits at its
         /// next progress report, cancels it while it waits, and gives the transfer's reply.
         /// </summary>
-        public static JObject CancelWhileTransferring(Process helper, object transfer, string asin)
+        internal static JObject CancelWhileTransferring(Process helper, object transfer, string asin)
         {
             Directory.CreateDirectory(LocalFolder);
             var progress = Path.Combine(LocalFolder, asin + ".transfer");

@@ -32,11 +32,11 @@ namespace Evtalor.Tests
         /// <summary>
         /// An MTP device folder: two storages, a folder on the first holding one audiobook.
         /// </summary>
-        public static string MakeDevice()
+        public static string MakeDevice(string id = DeviceId, string folderName = "mtp")
         {
             foreach (var old in Directory.Exists(Devices) ? Directory.GetDirectories(Devices) : new string[0])
                 Directory.Delete(old, true);
-            var folder = Path.Combine(Devices, "mtp");
+            var folder = Path.Combine(Devices, folderName);
             Directory.CreateDirectory(folder);
             var objects = new object[]
             {
@@ -63,7 +63,7 @@ namespace Evtalor.Tests
                     },
                 },
             };
-            File.WriteAllText(Path.Combine(folder, "device.json"), JsonConvert.SerializeObject(new { Id = DeviceId, Name = "Evtalor Player", Objects = objects }));
+            File.WriteAllText(Path.Combine(folder, "device.json"), JsonConvert.SerializeObject(new { Id = id, Name = "Evtalor Player", Objects = objects }));
             return folder;
         }
 

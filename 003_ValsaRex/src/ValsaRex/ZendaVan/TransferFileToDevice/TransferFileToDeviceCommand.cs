@@ -110,6 +110,20 @@ namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
             }
         }
 
+        /// <summary>
+        /// Moves an activation file to TargetFilePath on the MTP device: a transfer with only the
+        /// two paths set.
+        /// </summary>
+        public string ProcessMTPActivation(TransferFileToDeviceRequest transferFileToDeviceRequest)
+        {
+            return ProcessMtpResponse(new TransferFileToDeviceRequest
+            {
+                Id = transferFileToDeviceRequest.Id,
+                SourceFilePath = transferFileToDeviceRequest.SourceFilePath,
+                TargetFilePath = transferFileToDeviceRequest.TargetFilePath,
+            });
+        }
+
         private static bool CopyFile(string src, string dest, string asin)
         {
             long totalSizeCopied = 0;

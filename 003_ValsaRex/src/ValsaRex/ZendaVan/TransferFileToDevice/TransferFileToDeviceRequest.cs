@@ -22,5 +22,12 @@ namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
         public TimeSpan Duration { get; set; }
         [JsonProperty(PropertyName = "Author")]
         public string Author { get; set; }
+        /// <summary>"MTP" for an MTP device; else a storage device.</summary>
+        [JsonProperty(PropertyName = "Protocol")]
+        public string Protocol { get; set; }
+        [JsonProperty(PropertyName = "IdVendor")]
+        public int IdVendor { get; set; }
+        [JsonProperty(PropertyName = "IdProduct")]
+        public int IdProduct { get; set; }
     }
 }
