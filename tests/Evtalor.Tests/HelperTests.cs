@@ -20,8 +20,16 @@ namespace Evtalor.Tests
 
         internal static string ReadProgress(string fifo)
         {
-            // opens once the transfer writes its progress, which waits for this reader
-            var reader = Task.Run(() => File.ReadAllText(fifo));
+            // Opens once the transfer writes its progress, which waits for this reader, and takes
+            // that one report.
+            var reader = Task.Run(() =>
+            {
+                using (var stream = new FileStream(fifo, FileMode.Open, FileAccess.Read))
+                {
+                    var report = new byte[16];
+                    return System.Text.Encoding.ASCII.GetString(report, 0, stream.Read(report, 0, report.Length));
+                }
+            });
             Assert.True(reader.Wait(30000));
             return reader.Result;
         }
@@ -48,10 +56,11 @@ namespace Evtalor.Tests
         internal static JObject Reply(Process helper) => JObject.Parse((string)JObject.Parse(helper.StandardOutput.ReadLine())["Response"]);
 
         /// <summary>
-        /// Starts a transfer whose progress file is a FIFO, so that the transfer waits at its
-        /// next progress report, cancels it while it waits, and gives the transfer's reply.
+        /// Starts a transfer whose progress file is a FIFO: having copied its first chunk, the
+        /// transfer waits to report it until this test reads the FIFO. Once that chunk is seen
+        /// the transfer is cancelled, its report taken, and the transfer's reply given.
         /// </summary>
-        internal static JObject CancelWhileTransferring(Process helper, object transfer, string asin)
+        internal static JObject CancelWhileTransferring(Process helper, object transfer, string asin, Func<bool> firstChunkCopied)
         {
             Directory.CreateDirectory(LocalFolder);
             var progress = Path.Combine(LocalFolder, asin + ".transfer");
@@ -59,10 +68,14 @@ namespace Evtalor.Tests
             try
             {
                 Send(helper, "TransferFileToDeviceResponse", transfer);
-                Assert.StartsWith("6", ReadProgress(progress));
+                for (int wait = 0; !firstChunkCopied(); wait++)
+                {
+                    Assert.True(wait < 3000, "the transfer did not start");
+                    System.Threading.Thread.Sleep(10);
+                }
                 Send(helper, "CancelTransfer", new { Asin = asin });
                 Assert.Equal(0, (int)Reply(helper)["Result"]);
-                Assert.InRange(int.Parse(ReadProgress(progress)), 12, 94);
+                Assert.Equal("6", ReadProgress(progress));
                 return Reply(helper);
             }
             finally
@@ -81,7 +94,8 @@ namespace Evtalor.Tests
             var helper = StartHelper();
             try
             {
-                var transfer = CancelWhileTransferring(helper, new { SourceFilePath = source, TargetFilePath = target, Asin = "B0CANCEL" }, "B0CANCEL");
+                var transfer = CancelWhileTransferring(helper, new { SourceFilePath = source, TargetFilePath = target, Asin = "B0CANCEL" }, "B0CANCEL",
+                    () => File.Exists(target) && new FileInfo(target).Length >= 256 * 1024);
                 Assert.Equal(2, (int)transfer["Result"]);
                 Assert.False(File.Exists(target));
 

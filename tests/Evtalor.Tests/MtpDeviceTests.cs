@@ -144,7 +144,9 @@ namespace Evtalor.Tests
             var helper = HelperTests.StartHelper();
             try
             {
-                HelperTests.CancelWhileTransferring(helper, new { Id = DeviceId, SourceFilePath = source, TargetFilePath = $"s1{Sep}big.aax", Asin = "B0MTPCANCEL" }, "B0MTPCANCEL");
+                var data = Path.Combine(folder, "data");
+                HelperTests.CancelWhileTransferring(helper, new { Id = DeviceId, SourceFilePath = source, TargetFilePath = $"s1{Sep}big.aax", Asin = "B0MTPCANCEL" }, "B0MTPCANCEL",
+                    () => Directory.Exists(data) && Directory.GetFiles(data, "*.part").Any(f => new FileInfo(f).Length >= 64 * 1024));
                 Assert.Equal(new[] { "DEVICE", "s1", "s2", "f1", "b1" }, Objects(folder).Select(o => (string)o["Id"]));
                 Assert.Empty(Directory.GetFiles(Path.Combine(folder, "data")));
             }
