@@ -16,12 +16,15 @@ namespace Evtalor.Tests
     /// </summary>
     public static class TestEnvironment
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "evtalor-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "evtalor-tests");
         public static readonly string LocalFolder = Path.Combine(Root, "local");
         public static readonly string Devices = Path.Combine(Root, "devices");
 
         static TestEnvironment()
         {
+            // What the last run left is cleared first.
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("STUB_LOCAL_FOLDER", LocalFolder);
             Environment.SetEnvironmentVariable("STUB_DEVICES", Devices);
