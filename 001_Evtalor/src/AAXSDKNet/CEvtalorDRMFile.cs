@@ -29,7 +29,9 @@ namespace Evtalor.AAXSDKNet
             {
                 if (!m_fDRMProtected)
                     return;
-                if (activationData == null || activationData.Length < ActivationRecordSize || m_adrmDataSize < 8 + DrmBlobSize + 4 + 20)
+                if (m_adrmDataSize < 8 + DrmBlobSize + 4 + 20)
+                    throw new AAXSDKException(AAXSDKException.AudErrorCode.AUD_FILE_BAD_FORMAT);
+                if (activationData == null || activationData.Length < ActivationRecordSize)
                     throw new AAXSDKException(AAXSDKException.AudErrorCode.AUD_DEVICE_NOT_ACTIVATED_FOR_THIS_FILE);
 
                 var adrm = new byte[DrmBlobSize + 4 + 20];
