@@ -42,14 +42,12 @@ namespace Windows.ApplicationModel.AppService
 {
     public enum AppServiceConnectionStatus
     {
-        Success,
-        Unknown
+        Success
     }
 
     public enum AppServiceResponseStatus
     {
-        Success,
-        Failure
+        Success
     }
 
     public class AppServiceClosedEventArgs

@@ -41,7 +41,8 @@ namespace Evtalor.Common
                 {
                     Evtalor.Logging.Log.WriteError($"RequestHelper: {parameters.Name} attempt {attempt} failed", e);
                 }
-                await Task.Delay(500 * attempt);
+                if (attempt < Attempts)
+                    await Task.Delay(500 * attempt);
             }
             return response;
         }

@@ -29,9 +29,9 @@ namespace ValsaRex.EvtalorReadyDevices.GetEvtalorReadyDeviceInfo
         {
             try
             {
-                var path = Path.GetFullPath(storageInfo.Path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var path = AsFolder(storageInfo.Path);
                 var drive = DriveInfo.GetDrives()
-                    .Where(d => path.StartsWith(d.RootDirectory.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    .Where(d => path.StartsWith(AsFolder(d.RootDirectory.FullName), StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(d => d.RootDirectory.FullName.Length)
                     .FirstOrDefault();
                 if (drive == null || !drive.IsReady)
@@ -106,10 +106,15 @@ namespace ValsaRex.EvtalorReadyDevices.GetEvtalorReadyDeviceInfo
             }
         }
 
+        // The full path ending in one separator, so that a folder's prefix is matched whole.
+        private static string AsFolder(string path)
+        {
+            return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        }
+
         private static bool LiesOn(string path, string storagePath)
         {
-            var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return full.StartsWith(Path.GetFullPath(storagePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            return AsFolder(path).StartsWith(AsFolder(storagePath), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
