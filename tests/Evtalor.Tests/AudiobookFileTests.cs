@@ -32,7 +32,9 @@ namespace Evtalor.Tests
         [Fact]
         public void OpenReadsPropertiesAndMetadata()
         {
-            var file = Open(new AaxBuilder());
+            var builder = new AaxBuilder();
+            builder.Metadata["\u00a9nam"] = "Der Weg nach S\u00fcden";
+            var file = Open(builder);
             Assert.Equal(8u * 1024 * 1000 / 22050, file.DurationMS);
             Assert.Equal(32000u, file.AvgBitrate);
             Assert.Equal(64000u, file.MaxBitrate);
@@ -41,7 +43,7 @@ namespace Evtalor.Tests
             Assert.False(file.DRMProtected);
             Assert.Equal("AAX_22_32", file.CDEFormat);
             Assert.True(file.FullyDownloaded);
-            Assert.Equal("The Long Road", file.Title);
+            Assert.Equal("Der Weg nach S\u00fcden", file.Title);
             Assert.Equal("Road", file.ShortTitle);
             Assert.Equal("Ann Author", file.Author);
             Assert.Equal("Ned Narrator", file.Narrator);

@@ -1273,18 +1273,17 @@ namespace Evtalor.AAXSDKNet
             // create new
             if (Metadata.TYPE.AUD_METADATA_TYPE_TEXT.Equals(type))
             {
-                var buf = new Char[metaLength];
-                var sr = new StreamReader(m_pFile, System.Text.Encoding.UTF8);
+                var buf = new byte[metaLength];
                 try
                 {
-                    sr.Read(buf, 0, (int)metaLength);
+                    m_pFile.Read(buf, 0, (int)metaLength);
                 }
                 catch (Exception)
                 {
                     return null;
                 }
 
-                metadata = new TextMetadata(new string(buf));
+                metadata = new TextMetadata(System.Text.Encoding.UTF8.GetString(buf));
             }
             else if (Metadata.TYPE.AUD_METADATA_TYPE_NUMBER.Equals(type)) // number
             {
