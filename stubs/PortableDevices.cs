@@ -2,7 +2,9 @@
 // device is an attached-device folder (see AttachedDevices.cs) whose objects, from "DEVICE" down
 // through storages, folders and files, keep their properties in device.json and their data under
 // data/. The interfaces are COM interfaces, as the interop assemblies declare them; the creatable
-// classes are plain managed classes.
+// classes are plain managed classes. The data stream of a new object is handed out as a real COM
+// object (Mono's COM wrapper around the managed stream, typed as ObjectDataStreamComObject),
+// because the caller releases it with Marshal.ReleaseComObject, as it must with Windows' own.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -218,7 +220,9 @@ namespace PortableDeviceApiLib
         public void CreateObjectWithPropertiesAndData(IPortableDeviceValues pValues, out IStream ppData, ref uint pdwOptimalWriteBufferSize, ref string ppszCookie)
         {
             var folder = Read(d => d.Folder);
-            ppData = new ObjectDataStream(this, pValues, Path.Combine(folder, "data", Guid.NewGuid().ToString("N") + ".part"));
+            IntPtr unknown = Marshal.GetIUnknownForObject(new ObjectDataStream(this, pValues, Path.Combine(folder, "data", Guid.NewGuid().ToString("N") + ".part")));
+            ppData = (IStream)Marshal.GetTypedObjectForIUnknown(unknown, typeof(ObjectDataStreamComObject));
+            Marshal.Release(unknown);
             pdwOptimalWriteBufferSize = 64 * 1024;
         }
 
@@ -258,6 +262,11 @@ namespace PortableDeviceApiLib
             pcFetched = _ids.Count > 0 ? 1u : 0u;
             pObjIDs = _ids.Count > 0 ? _ids.Dequeue() : null;
         }
+    }
+
+    [ComImport, Guid("AD8E6FCC-5AB1-42D3-F7E9-C1628A0F4E68")]
+    internal class ObjectDataStreamComObject
+    {
     }
 
     /// <summary>

@@ -157,10 +157,10 @@ namespace Evtalor.Tests
             var source = Path.Combine(NewFolder("adapter-mtp"), "new.aax");
             File.WriteAllBytes(source, new byte[5000]);
             var task = JsonConvert.SerializeObject(new { Protocol = "MTP", IdVendor = 0x1C71, IdProduct = 0xC150, SourceFilePath = source, TargetFilePath = $"s2{Sep}new.aax", Asin = "B0NEW", ProductId = "BK_NEW", Title = "New Book", Position = 30000, Duration = 600000 });
-            // The copy lands; releasing the device stream needs a real COM object (see README).
-            Assert.Contains("Value must be a Com object", Fails(() => adapter.TransferContent(task)));
+            var transfer = Run<TransferFileToDeviceResponse>(adapter.TransferContent(task));
             var info = Run<GetEvtalorReadyDeviceInfoResponse>(adapter.GetEvtalorReadyDeviceInformation(JsonConvert.SerializeObject(new { Id = MtpId })));
             var landed = info.DeviceInfo.StorageList[1].TitlesList.Single();
+            Assert.Equal((landed.Path, "s2"), (transfer.Path, transfer.Storage.Path));
             Assert.Equal(("New Book", TimeSpan.FromSeconds(30), TimeSpan.FromMinutes(10)), (landed.Title, landed.CurrentPosition, landed.Duration));
 
             var delete = Run<DeleteTitleFromDeviceResponse>(adapter.DeleteContent(JsonConvert.SerializeObject(new { Protocol = "MTP", VendorId = 0x1C71, ProductId = 0xC150, TargetFilePath = landed.Path })));
@@ -173,7 +173,8 @@ namespace Evtalor.Tests
         {
             var file = Path.Combine(NewFolder("activation-mtp"), "EvtalorActivation.sys");
             File.WriteAllBytes(file, Enumerable.Repeat((byte)7, 70).ToArray());
-            new TransferFileToDeviceCommand().ProcessMTPActivation(new TransferFileToDeviceRequest { Id = MtpId, SourceFilePath = file, TargetFilePath = $"s1{Sep}System{Sep}EvtalorActivation.sys" });
+            var reply = new TransferFileToDeviceCommand().ProcessMTPActivation(new TransferFileToDeviceRequest { Id = MtpId, SourceFilePath = file, TargetFilePath = $"s1{Sep}System{Sep}EvtalorActivation.sys" });
+            Assert.Equal(TransferFileToDeviceResponse.TransferFileToDeviceResult.Success, JsonConvert.DeserializeObject<TransferFileToDeviceResponse>(reply).Result);
             var objects = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(mtp, "device.json")))["Objects"];
             var landed = objects.Single(o => ((Newtonsoft.Json.Linq.JObject)o["Properties"]).Properties().Any(p => (string)p.Value == "s:EvtalorActivation.sys"));
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(mtp, "data", (string)landed["Id"])));

@@ -112,11 +112,12 @@ namespace Evtalor.Tests
             File.WriteAllBytes(source, Enumerable.Range(0, 150000).Select(i => (byte)(i % 251)).ToArray());
             var request = new { Id = DeviceId, SourceFilePath = source, TargetFilePath = $"s1{Sep}books{Sep}new.aax", Asin = "B0NEW", ProductId = "BK_NEW", Title = "New Book", Author = "Ann", Duration = "00:20:00", Position = "00:01:00" };
             var reply = Dispatch("TransferFileToDeviceResponse", JsonConvert.SerializeObject(request));
-            // The release of the device stream needs a real COM object (see README).
-            Assert.Equal(1, (int)reply["Result"]);
+            Assert.Equal(0, (int)reply["Result"]);
 
             var books = Objects(folder).Single(o => (string)o["ParentId"] == "s1" && (string)o["Properties"][K(MtpConstants.PropertyOriginalFileName)] == "s:books");
             var landed = Objects(folder).Single(o => (string)o["ParentId"] == (string)books["Id"]);
+            Assert.Equal($"s1{Sep}{books["Id"]}{Sep}{landed["Id"]}", (string)reply["Path"]);
+            Assert.Equal("s1", (string)reply["Storage"]["Path"]);
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(folder, "data", (string)landed["Id"])));
             var title = Info()["DeviceInfo"]["StorageList"][0]["TitlesList"].Single(t => (string)t["Title"] == "New Book");
             Assert.Equal("BK_NEW", (string)title["ProductId"]);
@@ -145,8 +146,9 @@ namespace Evtalor.Tests
             try
             {
                 var data = Path.Combine(folder, "data");
-                HelperTests.CancelWhileTransferring(helper, new { Id = DeviceId, SourceFilePath = source, TargetFilePath = $"s1{Sep}big.aax", Asin = "B0MTPCANCEL" }, "B0MTPCANCEL",
+                var reply = HelperTests.CancelWhileTransferring(helper, new { Id = DeviceId, SourceFilePath = source, TargetFilePath = $"s1{Sep}big.aax", Asin = "B0MTPCANCEL" }, "B0MTPCANCEL",
                     () => Directory.Exists(data) && Directory.GetFiles(data, "*.part").Any(f => new FileInfo(f).Length >= 64 * 1024));
+                Assert.Equal(2, (int)reply["Result"]);
                 Assert.Equal(new[] { "DEVICE", "s1", "s2", "f1", "b1" }, Objects(folder).Select(o => (string)o["Id"]));
                 Assert.Empty(Directory.GetFiles(Path.Combine(folder, "data")));
             }
