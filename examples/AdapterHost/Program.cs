@@ -33,7 +33,10 @@ class Program
         return result is Task<object> pending ? await pending : result;
     }
 
-    static int Main(string[] args)
+    // Exits at once: Mono would otherwise wait at shutdown on the pool thread of the log's queued writes.
+    static void Main(string[] args) => Environment.Exit(Run(args));
+
+    static int Run(string[] args)
     {
         if (args.Length != 2)
         {
