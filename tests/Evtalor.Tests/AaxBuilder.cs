@@ -23,6 +23,9 @@ namespace Evtalor.Tests
         public string[] ChapterTitles = { "Opening", "Middle", "End" };
         public int[] ChapterFrames = { 2, 4, 2 };
         public byte[] Cover = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 4 };
+        // 0: every frame has one size, which stsz gives as its default, with no table.
+        public int FrameGrowth = 9;
+        public byte[] AudioEntryExtra = new byte[0];
         public Dictionary<string, string> Metadata = new Dictionary<string, string>
         {
             ["\u00a9nam"] = "The Long Road", ["@sti"] = "Road", ["\u00a9ART"] = "Ann Author", ["\u00a9nrt"] = "Ned Narrator",
@@ -33,7 +36,7 @@ namespace Evtalor.Tests
 
         public int FrameCount => ChapterFrames.Sum();
 
-        public byte[] Frame(int i) => Enumerable.Range(0, 37 + 9 * i).Select(j => (byte)(i * 31 + j * 7 + 3)).ToArray();
+        public byte[] Frame(int i) => Enumerable.Range(0, 37 + FrameGrowth * i).Select(j => (byte)(i * 31 + j * 7 + 3)).ToArray();
 
         public static byte[] ActivationRecord(byte[] activationBytes)
         {
@@ -86,10 +89,11 @@ namespace Evtalor.Tests
                 : Full("stsc", U32(2), U32(1), U32((uint)FramesPerChunk), U32(1), U32((uint)chunkCount), U32((uint)last), U32(1));
             var audioEntry = Box(Protected ? "aavd" : "mp4a", new byte[6], U16(1), new byte[8], U16(1), U16(16), U16(0), U16(0), U32(22050u << 16),
                 Full("esds", new byte[] { 3, 25, 0, 1, 0 }, new byte[] { 4, 17, 0x40, 0x15, 0, 0x18, 0 }, U32(64000), U32(32000), new byte[] { 5, 2, 0x13, 0x88 }, new byte[] { 6, 1, 2 }),
-                Protected ? Box("adrm", Adrm()) : new byte[0]);
+                Protected ? Box("adrm", Adrm()) : new byte[0], AudioEntryExtra);
             var audio = Trak(1, Protected ? 0x3001u : 0x1001u, 0, Box("tref", Box("chap", U32(2), U32(3), U32(4))),
                 Stbl(audioEntry, Full("stts", U32(1), U32((uint)FrameCount), U32(1024)), stsc,
-                    Full("stsz", U32(0), U32((uint)FrameCount), Concat(Enumerable.Range(0, FrameCount).Select(i => U32((uint)Frame(i).Length)).ToArray())),
+                    FrameGrowth == 0 ? Full("stsz", U32((uint)Frame(0).Length), U32((uint)FrameCount))
+                        : Full("stsz", U32(0), U32((uint)FrameCount), Concat(Enumerable.Range(0, FrameCount).Select(i => U32((uint)Frame(i).Length)).ToArray())),
                     Full("stco", U32((uint)chunkCount), Concat(offsets.Select(U32).ToArray()))), new byte[0]);
 
             var text = Trak(2, 0x1, 0, new byte[0],
@@ -105,6 +109,7 @@ namespace Evtalor.Tests
 
             var items = Metadata.Select(m => Item(m.Key, 1, Encoding.UTF8.GetBytes(m.Value))).ToList();
             items.Add(Item("covr", 13, Cover));
+            items.Add(Item("trkn", 0, Concat(U16(0), U16(3), U16(10), U16(0))));
             var mvhd = Full("mvhd", U32(0), U32(0), U32(1000), U32(0), U32(0x10000), U16(0x100), new byte[10], new byte[36], new byte[24], U32(5));
             return Box("moov", mvhd, audio, text, images, links, Box("udta", Full("meta", Box("ilst", Concat(items.ToArray())))));
         }

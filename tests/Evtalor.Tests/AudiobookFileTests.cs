@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Evtalor.AAXSDKNet;
 using Xunit;
 
@@ -58,6 +59,9 @@ namespace Evtalor.Tests
             Assert.Equal("Audiobook", file.Type);
             Assert.Equal(new DateTime(2019, 1, 1), file.PublishedDate);
             Assert.Equal(new byte[] { 0x13, 0x88 }, file.AudioSpecificConfig);
+            // trkn: track 3 of 10, big-endian as the container stores it
+            Assert.Equal(0x0003000Au, ((CEvtalorFile)file).GetMetadata(CMetadata.AUD_TAG_TRACK_NUMBER).getNumberMetadata());
+            Assert.True(CMetadata.AUD_TAG_TITLE != null && !(CMetadata.AUD_TAG_TITLE == null) && !CMetadata.AUD_TAG_TITLE.Equals((TAG)null));
         }
 
         [Fact]
@@ -101,6 +105,9 @@ namespace Evtalor.Tests
             var saved = new MemoryStream();
             Assert.Equal(length, file.SaveCoverArt(saved));
             Assert.Equal(builder.Cover, saved.ToArray());
+            var cover = new MemoryStream();
+            ((CEvtalorFile)file).GetMetadata(CMetadata.AUD_TAG_COVER_ART).getBinaryMetadata().CopyTo(cover);
+            Assert.Equal(builder.Cover, cover.ToArray());
         }
 
         [Fact]
@@ -123,6 +130,12 @@ namespace Evtalor.Tests
             Assert.Equal(AAXSDKException.AudErrorCode.AUD_AUDIO_END_OF_FILE_REACHED, Fails(() => file.GetEncodedAudio(ref buf)).Code);
             // after the end the file starts over
             Assert.Equal(builder.Frame(0), Next(file, ref buf));
+
+            var constant = new AaxBuilder { FrameGrowth = 0 };
+            file = Open(constant);
+            file.EnableADTSHeaders = false;
+            for (int i = 0; i < constant.FrameCount; i++)
+                Assert.Equal(constant.Frame(i), Next(file, ref buf));
         }
 
         [Fact]
@@ -198,6 +211,15 @@ namespace Evtalor.Tests
             var file = CAAXFileFactory.CreateAAXFile();
             var bytes = AaxBuilder.Concat(AaxBuilder.Box("free", new byte[8]), new AaxBuilder().Build());
             Assert.Equal(AAXSDKException.AudErrorCode.AUD_FILE_BAD_FORMAT, Fails(() => file.Open(new MemoryStream(bytes))).Code);
+        }
+
+        [Fact]
+        public void AZeroSizedBoxEndsTheSampleEntrysBoxes()
+        {
+            var builder = new AaxBuilder { AudioEntryExtra = AaxBuilder.Concat(AaxBuilder.U32(0), System.Text.Encoding.ASCII.GetBytes("free")) };
+            var opening = Task.Run(() => Open(builder));
+            Assert.True(opening.Wait(10000), "the sample entry's boxes are walked without end");
+            Assert.Equal(22050u, opening.Result.SampleRate);
         }
     }
 }

@@ -293,7 +293,7 @@ namespace Evtalor.AAXSDKNet
       {
         stream.Seek((long)m_thisFrame.frameOffset, SeekOrigin.Begin);
       }
-      m_pFile.Read(pBuf, byteOffsetIntoBufferToCopyAudioData, (int)m_thisFrame.frameSize);
+      Utilities.ReadFully(m_pFile, pBuf, byteOffsetIntoBufferToCopyAudioData, (int)m_thisFrame.frameSize);
 
 
       // If audio is encrypted, decrypt (dangerously destructive for user buffer, bu no choice, after this we will copy whole buffer to user).
@@ -933,25 +933,29 @@ namespace Evtalor.AAXSDKNet
 
     public override uint SaveCoverArt( Stream pStream)
     {
-      uint ulOffset = 0;
-      uint cbLength = 0;
-      GetCoverArtInfo(out ulOffset, out cbLength);
+      // The audio reader shares the stream, so its position is only moved under the lock.
+      lock (cs)
+      {
+        uint ulOffset = 0;
+        uint cbLength = 0;
+        GetCoverArtInfo(out ulOffset, out cbLength);
 
-      if (ulOffset == 0 || cbLength == 0)
-        return 0;
+        if (ulOffset == 0 || cbLength == 0)
+          return 0;
 
-        byte[] bytes = new byte[cbLength];
-        //we're not sure if we're at the right position in the file or not
-        long secretPos = m_pFile.Position;
-        m_pFile.Seek(ulOffset, SeekOrigin.Begin);
-        m_pFile.Read(bytes, 0, (int)cbLength);
-        pStream.Write(bytes, 0, (int)cbLength);
+          byte[] bytes = new byte[cbLength];
+          //we're not sure if we're at the right position in the file or not
+          long secretPos = m_pFile.Position;
+          m_pFile.Seek(ulOffset, SeekOrigin.Begin);
+          Utilities.ReadFully(m_pFile, bytes, 0, (int)cbLength);
+          pStream.Write(bytes, 0, (int)cbLength);
 
-        //return audio position so we are back where we came from.
-        m_pFile.Seek(secretPos, SeekOrigin.Begin);
+          //return audio position so we are back where we came from.
+          m_pFile.Seek(secretPos, SeekOrigin.Begin);
 
 
-      return cbLength;
+        return cbLength;
+      }
     }
 
     public override uint Position

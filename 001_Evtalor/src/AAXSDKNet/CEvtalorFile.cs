@@ -229,7 +229,7 @@ namespace Evtalor.AAXSDKNet
                 // read whole track to reduce number of small read ops
                 var buffer = new byte[trackSize];
                 pInputFile.Seek(lCurTrakHead, SeekOrigin.Begin);
-                pInputFile.Read(buffer,0,buffer.Length);
+                Utilities.ReadFully(pInputFile, buffer, 0, buffer.Length);
 
                 stream = new MemoryStream(buffer, 0, buffer.Length, writable: false);
                 startOffset = 0;
@@ -395,7 +395,7 @@ namespace Evtalor.AAXSDKNet
             }
 
             // No point in looking for just one group.
-            if (altTracks < 1) return;
+            if (altTracks <= 1) return;
 
             pTracks = new TrackInfo[altTracks];
             uint index = 1;
@@ -656,7 +656,7 @@ namespace Evtalor.AAXSDKNet
             CAtom.ReadVersionAndFlags(pInputFile, out var _, out var _);
             m_ulDefaultSampleSize = Utilities.ReadULong(pInputFile);
             m_cSamples = Utilities.ReadULong(pInputFile);
-            m_cStszEntries = (atomSize - 4 - 4 - 4 - 4 - 4) / 4;
+            m_cStszEntries = (pSTSZ.GetSize() - 4 - 4 - 4 - 4 - 4) / 4;
             m_ulDurationMS = CalcAudioTimeStamp(m_cSamples);
             
 
@@ -1276,7 +1276,7 @@ namespace Evtalor.AAXSDKNet
                 var buf = new byte[metaLength];
                 try
                 {
-                    m_pFile.Read(buf, 0, (int)metaLength);
+                    Utilities.ReadFully(m_pFile, buf, 0, (int)metaLength);
                 }
                 catch (Exception)
                 {
@@ -1287,9 +1287,8 @@ namespace Evtalor.AAXSDKNet
             }
             else if (Metadata.TYPE.AUD_METADATA_TYPE_NUMBER.Equals(type)) // number
             {
-                var br = new BinaryReader(m_pFile);
                 try {
-                    metadata = new NumberMetadata((uint)br.ReadInt32());
+                    metadata = new NumberMetadata(Utilities.ReadULong(m_pFile));
                 }
                 catch (Exception)
                 {

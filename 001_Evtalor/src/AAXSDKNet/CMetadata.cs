@@ -36,7 +36,12 @@ namespace Evtalor.AAXSDKNet
             m_offset = offset;
             m_size = size;
         }
-        public override Stream getBinaryMetadata() { return m_stream; }
+        public override Stream getBinaryMetadata()
+        {
+            var data = new byte[m_size];
+            m_stream.Seek(m_offset, SeekOrigin.Begin);
+            return new MemoryStream(data, 0, Utilities.ReadFully(m_stream, data, 0, data.Length), false);
+        }
         protected Stream m_stream;
         protected long m_offset;
         protected long m_size;

@@ -158,6 +158,9 @@ namespace Evtalor.AAXSDKNet
 
                 // Read the next item type
                 CAtom.ReadAtomHeader(pInputFile, out ulName, out ulAtomType);
+                // A size smaller than its own header would never move the position forward.
+                if (ulName < CAtom.SizeOfAtomTypeAndSize)
+                    break;
 
                 // Check to see whats it is
                 // Audio description container

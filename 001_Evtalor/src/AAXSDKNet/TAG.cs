@@ -45,23 +45,23 @@ namespace Evtalor.AAXSDKNet
 
 		public bool Equals( TAG other )
 		{
-			if( m_tag != other.m_tag )
+			if( ReferenceEquals( other, null ) || m_tag != other.m_tag )
 				return false;
 			else
 				return m_tag.Equals( other.m_tag );
 		}
 
 		/// <summary>
-		/// Throws when tag1 is null, because Equals is called on it directly.
+		/// Two nulls are equal; a null and a tag are not.
 		/// </summary>
 		public static bool operator == ( TAG tag1, TAG tag2 )
 		{
-			return tag1.Equals( tag2 );
+			return ReferenceEquals( tag1, null ) ? ReferenceEquals( tag2, null ) : tag1.Equals( tag2 );
 		}
 
 		public static bool operator != ( TAG tag1, TAG tag2 )
 		{
-			return !tag1.Equals( tag2 );
+			return !( tag1 == tag2 );
 		}
 
 		public override string ToString()

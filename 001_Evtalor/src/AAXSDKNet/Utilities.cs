@@ -12,15 +12,21 @@ namespace Evtalor.AAXSDKNet
         private static byte[] ReadBytes(Stream stream, int count)
         {
             var buffer = new byte[count];
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                    throw new AAXSDKException(AAXSDKException.AudErrorCode.AUD_FILE_READ_FAIL);
-                read += n;
-            }
+            if (ReadFully(stream, buffer, 0, count) < count)
+                throw new AAXSDKException(AAXSDKException.AudErrorCode.AUD_FILE_READ_FAIL);
             return buffer;
+        }
+
+        /// <summary>
+        /// Reads until count bytes are in or the stream ends, since one Read may return fewer;
+        /// returns how many were read.
+        /// </summary>
+        public static int ReadFully(Stream stream, byte[] buffer, int offset, int count)
+        {
+            int read = 0, n;
+            while (read < count && (n = stream.Read(buffer, offset + read, count - read)) > 0)
+                read += n;
+            return read;
         }
 
         private static ulong ReadBigEndian(Stream stream, int count)
