@@ -422,8 +422,8 @@ namespace EvtalorWin32Adapter
 
                     // Each pass re-enumerates the devices and calls this method again, so devices
                     // that appear late are picked up. requestAttempts is an instance field: it
-                    // counts passes across calls on this Adapter and is reset to 0 only when a
-                    // device is returned. The exception here passes through the inner and outer
+                    // counts the passes of one lookup and is reset to 0 when a device is returned
+                    // or the lookup fails. The exception here passes through the inner and outer
                     // catch, so it is wrapped twice.
                     if (requestAttempts >= 10)
                     {
@@ -434,6 +434,7 @@ namespace EvtalorWin32Adapter
                     return await GetDeviceInformation(task);
                 }catch(Exception e)
                 {
+                    requestAttempts = 0;
                     var dIds = string.Join(" || ", deviceIds.ToArray());
                     throw new Exception($"Unable to find device information error ${e}. DeviceIds: ${dIds}. Current Device Id: ${deviceId}");
                 }
@@ -498,10 +499,10 @@ namespace EvtalorWin32Adapter
                     int[] vids = { 3832, 49610  };
                     var activationId = GetActivationId(deviceId, !Array.Exists(vids, vid => vid == deviceRequest.vendorId) ? true : false);
                     // The 16-byte activation id is placed in a 20-byte buffer. The copy length is
-                    // the id's character count, so a 12-character id copies 12 bytes and leaves
-                    // the rest zero.
+                    // the id's character count, at most the id's 16 bytes, so a 12-character id
+                    // copies 12 bytes and leaves the rest zero.
                     var activationBytes = new byte[20];
-                    Array.Copy(activationId, activationBytes, deviceId.ToCharArray().Length);
+                    Array.Copy(activationId, activationBytes, Math.Min(deviceId.ToCharArray().Length, activationId.Length));
                     var encodedActivationId = Convert.ToBase64String(activationBytes);
 
                     // Base64 can contain '+', '/' and '='. Escaping keeps the value intact when it
@@ -550,9 +551,9 @@ namespace EvtalorWin32Adapter
             var deviceIdIdBytes = new byte[20];
             // Two 20-byte buffers come from the same activation id. They differ only in how many
             // bytes are copied: the dashless id's length for one, the dashed id's length for the
-            // other.
-            Array.Copy(activationId, activationBytes, deviceIdNoDash.ToCharArray().Length);
-            Array.Copy(activationId, deviceIdIdBytes, deviceId.ToCharArray().Length);
+            // other, each at most the id's 16 bytes.
+            Array.Copy(activationId, activationBytes, Math.Min(deviceIdNoDash.ToCharArray().Length, activationId.Length));
+            Array.Copy(activationId, deviceIdIdBytes, Math.Min(deviceId.ToCharArray().Length, activationId.Length));
             var encodedActivationId = Convert.ToBase64String(activationBytes);
             var encodedDeviceIdBytes = Convert.ToBase64String(deviceIdIdBytes);
 
@@ -750,14 +751,14 @@ namespace EvtalorWin32Adapter
 
         /// <summary>
         /// Builds the 16-byte activation id from a device id. With useSerialNumberConversion false
-        /// the id's ASCII bytes are copied as-is, so the id must be at most 16 characters. With it
+        /// the id's ASCII bytes are copied as-is, the first 16 of a longer id. With it
         /// true, the id is read as pairs of hex digits, one byte per pair, and the unused bytes
         /// stay zero.
         /// </summary>
         private byte[] GetActivationId(string deviceId, bool useSerialNumberConversion)
         {
-            // If serial number conversion is used, 16, Ascii conversions uses deviceId.toCharArray().length
-            var bytesToUse = useSerialNumberConversion ? 16 : deviceId.ToCharArray().Length;
+            // If serial number conversion is used, 16, Ascii conversions uses deviceId.toCharArray().length, at most 16
+            var bytesToUse = useSerialNumberConversion ? 16 : Math.Min(16, deviceId.ToCharArray().Length);
 
             if(String.IsNullOrEmpty(deviceId))
             {

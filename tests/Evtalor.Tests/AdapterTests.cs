@@ -87,6 +87,14 @@ namespace Evtalor.Tests
             var title = response.StorageList.Single().TitlesList.Single();
             Assert.Equal("The Long Road", title.Title);
             Assert.Equal(TimeSpan.FromMinutes(1), title.CurrentPosition);
+
+            // a serial longer than the 16-byte activation id gives its first 16 bytes
+            const string longSerial = "SER00010002000300040005";
+            Storage("b-long", PlayerId.Replace("SER0001&", longSerial + "&"), "Long Player");
+            Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Enum\\USB\\VID_0EF8&PID_0A22\\" + longSerial).Close();
+            response = Run<DeviceResponse>(adapter.GetDeviceInformation(JsonConvert.SerializeObject(new { productId = 0x0A22, vendorId = 0x0EF8, evtalorHomeFolder = "Evtalor" })));
+            Assert.Equal(longSerial, response.DeviceId);
+            Assert.Equal(Escaped(Encoding.ASCII.GetBytes(longSerial).Take(16).ToArray()), response.ActivationId);
         }
 
         [Fact]
@@ -108,6 +116,13 @@ namespace Evtalor.Tests
             Assert.Equal(new[] { "Internal", "Card" }, response.StorageList.Select(s => s.Name));
             Assert.Equal("BK_ROAD_000001", response.StorageList[0].TitlesList.Single().ProductId);
             Assert.Equal(0x1C71, response.VendorId);
+
+            // a dashed MTP id longer than 16 characters
+            MtpDeviceTests.MakeDevice(MtpId.Replace("33112u", "33112a-4b6"), "c-mtp");
+            Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Enum\\USB\\VID_1C71&PID_C150\\008c-57a-33112a-4b6").Close();
+            response = Run<DeviceResponse>(adapter.GetDeviceInformation(JsonConvert.SerializeObject(new { productId = 0xC150, vendorId = 0x1C71, evtalorHomeFolder = "Evtalor" })));
+            Assert.Equal("008c-57a-33112a-4b6", response.DeviceId);
+            Assert.Equal(Escaped(new byte[] { 0x00, 0x8c, 0x57, 0xa3, 0x31, 0x12, 0xa4, 0xb6 }), response.ActivationId);
         }
 
         [Fact]
