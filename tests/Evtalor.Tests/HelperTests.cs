@@ -115,6 +115,7 @@ namespace Evtalor.Tests
             Assert.Equal(0, (int)Dispatch("CancelTransfer", Json(new { Asin = "B1" }))["Result"]);
             Assert.Equal(2, (int)Dispatch("CancelTransfer", "")["Result"]);
             Assert.Equal(2, (int)Dispatch("CancelTransfer", "{}")["Result"]);
+            Assert.Equal(2, (int)Dispatch("CancelTransfer", "null")["Result"]);
             Assert.Equal(1, (int)Dispatch("CancelTransfer", "{not json")["Result"]);
             Assert.True(ValsaRex.EvtalorReadyDevices.CancelTransfer.CancelTransferCommand.RemoveAsinFromCancelTransferList("B1"));
         }
@@ -184,6 +185,14 @@ namespace Evtalor.Tests
 
             Assert.Equal(4, (int)Dispatch("TransferFileToDeviceResponse", Json(new { SourceFilePath = source + ".missing", TargetFilePath = target }))["Result"]);
             Assert.Equal(3, (int)Dispatch("TransferFileToDeviceResponse", Json(new { TargetFilePath = target }))["Result"]);
+            Assert.Equal(3, (int)Dispatch("TransferFileToDeviceResponse", "null")["Result"]);
+
+            // the same file again is already there; another one takes its place
+            Assert.Equal(8, (int)Dispatch("TransferFileToDeviceResponse", Json(new { SourceFilePath = source, TargetFilePath = target }))["Result"]);
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
+            File.WriteAllBytes(source, new byte[] { 1, 2, 3 });
+            Assert.Equal(0, (int)Dispatch("TransferFileToDeviceResponse", Json(new { SourceFilePath = source, TargetFilePath = target }))["Result"]);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(target));
         }
 
         [Fact]
@@ -196,6 +205,7 @@ namespace Evtalor.Tests
             Assert.Equal(0, (int)Dispatch("SetActivationData", Json(new { ActivationDataFilePath = file, ActivationData = data.Reverse().ToArray() }))["Result"]);
             Assert.Equal(data.Reverse(), File.ReadAllBytes(file));
             Assert.Equal(1, (int)Dispatch("SetActivationData", Json(new { ActivationDataFilePath = file, ActivationData = new byte[559] }))["Result"]);
+            Assert.Equal(1, (int)Dispatch("SetActivationData", "null")["Result"]);
         }
 
         [Fact]
@@ -250,6 +260,32 @@ namespace Evtalor.Tests
             Assert.Equal(0x0A21, (int)reply["Pid"]);
             Assert.Equal(3, (int)Dispatch("GetDeviceVidAndPid", Json(new { DeviceId = "SER0002" }))["Result"]);
             Assert.Equal(2, (int)Dispatch("GetDeviceVidAndPid", "{}")["Result"]);
+        }
+
+        [Fact]
+        public void LinesLoggedFromManyThreadsLandWholeAndReadBackWhileTheLogIsOpen()
+        {
+            Directory.CreateDirectory(LocalFolder);
+            int landed = 0;
+            Action<string> count = line => { if (line.Contains("] parallel-")) System.Threading.Interlocked.Increment(ref landed); };
+            Evtalor.Logging.Log.LogUpdated += count;
+            try
+            {
+                // the line after them moves the earlier ones out of the stream's buffer
+                Parallel.For(0, 401, i => Evtalor.Logging.Log.WriteInfo("parallel-" + i + new string('x', 200) + "-end"));
+                for (int wait = 0; System.Threading.Volatile.Read(ref landed) < 401; wait++)
+                {
+                    Assert.True(wait < 3000, "logged lines were lost");
+                    System.Threading.Thread.Sleep(10);
+                }
+            }
+            finally
+            {
+                Evtalor.Logging.Log.LogUpdated -= count;
+            }
+            var lines = Evtalor.Logging.Log.GetLog(10000000).Split('\n').Where(l => l.Contains("parallel-")).ToList();
+            Assert.True(lines.Count >= 400);
+            Assert.All(lines, l => Assert.Matches(@"\[I\] parallel-\d+x{200}-end\r?$", l));
         }
 
         [Fact]

@@ -387,9 +387,9 @@ namespace ValsaRex
                 if (!string.IsNullOrEmpty(fileInfo.Album))
                     fileTrack.Album = fileInfo.Album;
 
+                // fileTrack is track's own wrapper under another interface, so it is released once.
                 Marshal.ReleaseComObject(track);
                 Marshal.ReleaseComObject(trackCollection);
-                Marshal.ReleaseComObject(fileTrack);
                 return true;
             }
 
@@ -416,7 +416,7 @@ namespace ValsaRex
                         continue;
 
                     string location = fileTrack.Location;
-                    Marshal.ReleaseComObject(fileTrack);
+                    // fileTrack is track's own wrapper under another interface, so it is released once.
                     Marshal.ReleaseComObject(track);
 
                     if (location != null && location.ToUpper() == filePath.ToUpper())

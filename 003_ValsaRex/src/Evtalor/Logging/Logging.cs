@@ -54,10 +54,10 @@ namespace Evtalor.Logging
         /// </summary>
         private const long MaxLogSize = 5 * 1024 * 1024;
         /// <summary>
-        /// Created lazily and without a lock, so two threads racing on first use can each build a
-        /// Log.
+        /// Created lazily under InstanceLock, so two threads racing on first use share one Log.
         /// </summary>
         private static Log _instance;
+        private static readonly object InstanceLock = new object();
 
         /// <summary>
         /// Log update event
@@ -77,12 +77,12 @@ namespace Evtalor.Logging
         /// Named, machine-wide wait handles, so other processes that open the same names share this
         /// locking. They start signaled, which means unlocked.
         /// </summary>
-        private readonly EventWaitHandle _lockGetStream = new EventWaitHandle(true, EventResetMode.ManualReset, LogGetStreamMutextName);
+        private readonly EventWaitHandle _lockGetStream = new EventWaitHandle(true, EventResetMode.AutoReset, LogGetStreamMutextName);
         /// <summary>
-        /// A manual-reset event used as a lock: WaitOne followed by Set. Because it is
-        /// manual-reset, WaitOne does not reset it, so it does not keep a second writer out.
+        /// An auto-reset event used as a lock: WaitOne takes it and Set gives it back, so one
+        /// writer at a time holds it.
         /// </summary>
-        private readonly EventWaitHandle _lock = new EventWaitHandle(true, EventResetMode.ManualReset, LogMutextName);
+        private readonly EventWaitHandle _lock = new EventWaitHandle(true, EventResetMode.AutoReset, LogMutextName);
 
         private string _filePath;
         private Stream _logStream;
@@ -96,12 +96,15 @@ namespace Evtalor.Logging
         {
             get
             {
-                if (_instance == null)
+                lock (InstanceLock)
                 {
-                    _instance = new Log();
-                }
+                    if (_instance == null)
+                    {
+                        _instance = new Log();
+                    }
 
-                return _instance;
+                    return _instance;
+                }
             }
         }
         private static string GetLevelString(LogLevel level)
@@ -387,8 +390,9 @@ namespace Evtalor.Logging
                 {
                     try
                     {
-                        // Fails, returning null, if the log file does not exist yet.
-                        return new FileStream(_filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        // Fails, returning null, if the log file does not exist yet. The write
+                        // stream may be open, so writing is shared.
+                        return new FileStream(_filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     }
                     catch (Exception)
                     {

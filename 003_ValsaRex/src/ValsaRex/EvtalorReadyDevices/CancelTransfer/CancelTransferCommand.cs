@@ -55,9 +55,8 @@ namespace ValsaRex.EvtalorReadyDevices.CancelTransfer
                 return JsonConvert.SerializeObject(response);
             }
 
-            // The literal "null" deserializes to a null request, so request.Asin would throw here
-            // before NoInput could be reported.
-            if (string.IsNullOrEmpty(request.Asin))
+            // The literal "null" deserializes to a null request, which reports NoInput too.
+            if (string.IsNullOrEmpty(request?.Asin))
             {
                 Log.WriteError(nameof(CancelTransferCommand) + ".Process asin is null or empty");
                 response.Error = "Process: asin is null or empty";

@@ -583,8 +583,14 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
                         if (bytesRead <= 0)
                             break;
                         IntPtr pcbWritten = Marshal.AllocHGlobal(sizeof(int));
-                        targetStream.Write(buffer, bytesRead, pcbWritten);
-                        Marshal.FreeHGlobal(pcbWritten);
+                        try
+                        {
+                            targetStream.Write(buffer, bytesRead, pcbWritten);
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(pcbWritten);
+                        }
                         // A zero-length file would divide by zero, so progress is skipped when the
                         // size is zero.
                         if (fileSize > 0)

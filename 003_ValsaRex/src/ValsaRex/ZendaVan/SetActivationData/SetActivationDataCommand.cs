@@ -103,7 +103,7 @@ namespace ValsaRex.EvtalorReadyDevices.SetActivationData
                 return JsonConvert.SerializeObject(response);
             }
 
-            if (setActivationDataRequest.ActivationData == null || setActivationDataRequest.ActivationData.Length != 560)
+            if (setActivationDataRequest?.ActivationData == null || setActivationDataRequest.ActivationData.Length != 560)
             {
                 response.Error = "No activation data";
                 response.Result = SetActivationDataResponse.SetActivationDataResult.Failed;

@@ -218,7 +218,7 @@ namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
                 return JsonConvert.SerializeObject(response);
             }
 
-            if (string.IsNullOrEmpty(transferFileToDeviceRequest.SourceFilePath))
+            if (string.IsNullOrEmpty(transferFileToDeviceRequest?.SourceFilePath))
             {
                 response.Error = "Process: input json is null or empty";
                 response.Result = TransferFileToDeviceResponse.TransferFileToDeviceResult.NoInputFiles;
@@ -244,11 +244,6 @@ namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
 
             try
             {
-                if (File.Exists(transferFileToDeviceRequest.TargetFilePath))
-                {
-                    File.Delete(transferFileToDeviceRequest.TargetFilePath);
-                }
-
                 var fileInfo = new FileInfo(transferFileToDeviceRequest.SourceFilePath);
                 EvtalorReadyDeviceStorageInfo storageInfo = new EvtalorReadyDeviceStorageInfo
                 {
@@ -278,6 +273,8 @@ namespace ValsaRex.EvtalorReadyDevices.TransferFileToDevice
                         response.Result = TransferFileToDeviceResponse.TransferFileToDeviceResult.FileAlreadyExists;
                         return JsonConvert.SerializeObject(response);
                     }
+                    // Another file stands there: it is deleted only now that the checks passed.
+                    File.Delete(transferFileToDeviceRequest.TargetFilePath);
                 }
                 else
                 {
