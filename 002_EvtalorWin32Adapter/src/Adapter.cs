@@ -400,7 +400,8 @@ namespace EvtalorWin32Adapter
                         deviceId = device.Id;
                         deviceIds.Add(device.Id);
                         // Only ids containing '#' are considered. A supported MTP vendor/product
-                        // pair takes the MTP path; every other pair takes the storage (MSC) path.
+                        // pair takes the MTP path; every other pair takes the storage (MSC) path,
+                        // on the devices whose id has the "Ven_" segment that GetDeviceId reads.
                         if (device.Id.Contains("#"))
                         {                        
                             if (isSupportedMTPDevice(vendorId, deviceRequest.productId))
@@ -411,7 +412,7 @@ namespace EvtalorWin32Adapter
                                         return mtpResult;
                                 }
                             }
-                            else
+                            else if (device.Id.Contains("Ven_"))
                             {
                                 var mscResult = await GetDeviceInformationMSC(device, deviceRequest);
                                 if (mscResult != null)

@@ -77,6 +77,8 @@ namespace Evtalor.Tests
         [Fact]
         public void StorageDeviceInformationWithAsciiActivationId()
         {
+            // an MTP device listed first is passed over
+            Directory.Move(mtp, Path.Combine(Devices, "0-mtp"));
             var response = Run<DeviceResponse>(adapter.GetDeviceInformation(JsonConvert.SerializeObject(new { productId = 0x0A21, vendorId = 0x0EF8, evtalorHomeFolder = "Evtalor" })));
             Assert.Equal("SER0001", response.DeviceId);
             Assert.Equal(Escaped(Encoding.ASCII.GetBytes("SER0001")), response.ActivationId);
