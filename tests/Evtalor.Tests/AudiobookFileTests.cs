@@ -214,12 +214,13 @@ namespace Evtalor.Tests
         }
 
         [Fact]
-        public void AZeroSizedBoxEndsTheSampleEntrysBoxes()
+        public async Task AZeroSizedBoxEndsTheSampleEntrysBoxes()
         {
             var builder = new AaxBuilder { AudioEntryExtra = AaxBuilder.Concat(AaxBuilder.U32(0), System.Text.Encoding.ASCII.GetBytes("free")) };
             var opening = Task.Run(() => Open(builder));
-            Assert.True(opening.Wait(10000), "the sample entry's boxes are walked without end");
-            Assert.Equal(22050u, opening.Result.SampleRate);
+            // the sample entry's boxes must not be walked without end
+            Assert.Same(opening, await Task.WhenAny(opening, Task.Delay(10000)));
+            Assert.Equal(22050u, (await opening).SampleRate);
         }
     }
 }
