@@ -124,12 +124,11 @@ namespace Evtalor.AAXSDKNet
 		public static string AtomType(uint type)
 		{
 			char[] atomStr = new char[4];
-			atomStr[3] = (char)(byte)(((type)));
-			atomStr[2] = (char)(byte)(((type) >> 8));
-			atomStr[1] = (char)(byte)(((type) >> 16));
-			atomStr[0] = (char)(byte)(((type) >> 24));
-			var str = new string(atomStr);
-			return str;
+			atomStr[3] = (char)(byte)type;
+			atomStr[2] = (char)(byte)(type >> 8);
+			atomStr[1] = (char)(byte)(type >> 16);
+			atomStr[0] = (char)(byte)(type >> 24);
+			return new string(atomStr);
 		}
 
 		/// <summary>
@@ -137,15 +136,15 @@ namespace Evtalor.AAXSDKNet
 		/// </summary>
 		public static bool CompareAtomType(string szType, uint type)
 		{
-			byte beginchar = (byte)(((type)));
-			byte sectype = (byte)(((type) >> 8));
-			byte thrdType = (byte)(((type) >> 16));
-			byte fourthType = (byte)(((type) >> 24));
+			byte fourthChar = (byte)type;
+			byte thirdChar = (byte)(type >> 8);
+			byte secondChar = (byte)(type >> 16);
+			byte firstChar = (byte)(type >> 24);
 
-			return (fourthType == szType[0]
-					&& thrdType == szType[1]
-					&& sectype == szType[2]
-					&& beginchar == szType[3]);
+			return (firstChar == szType[0]
+					&& secondChar == szType[1]
+					&& thirdChar == szType[2]
+					&& fourthChar == szType[3]);
 		}
 		public bool CompareAtomType(string szType)
 		{

@@ -90,8 +90,8 @@ namespace Evtalor.AAXSDKNet
      */
     private void GetADTSHeader(UInt16 frame_len, ref byte[] ADTSHeader, Int32 offset)
     {
-      Buffer.BlockCopy(m_ADTSHeader, 0, ADTSHeader, offset, 7);
-      frame_len += 7;
+      Buffer.BlockCopy(m_ADTSHeader, 0, ADTSHeader, offset, ADTS_HEADER_LENGTH);
+      frame_len += ADTS_HEADER_LENGTH;
 
         ADTSHeader[3 + offset] |= (byte)((frame_len >> 11) & 0x3);
         ADTSHeader[4 + offset] |= (byte)((frame_len >> 3) & 0xFF);
@@ -269,7 +269,7 @@ namespace Evtalor.AAXSDKNet
       }
 
       // The frame must lie within the file.
-      if (m_thisFrame.frameSize > int.MaxValue - 7 ||
+      if (m_thisFrame.frameSize > int.MaxValue - ADTS_HEADER_LENGTH ||
           (long)m_thisFrame.frameOffset + m_thisFrame.frameSize > stream.Length)
       {
         throw new AAXSDKException(AAXSDKException.AudErrorCode.AUD_FILE_BAD_FORMAT);
@@ -277,7 +277,7 @@ namespace Evtalor.AAXSDKNet
 
       // Read data, check that buffer contains enough room,
       // if not, realloc.
-      int nBytesToCopyIntoDestinationBuffer = (int)(m_ADTSHeaders ? (m_thisFrame.frameSize + 7) : m_thisFrame.frameSize);
+      int nBytesToCopyIntoDestinationBuffer = (int)(m_ADTSHeaders ? (m_thisFrame.frameSize + ADTS_HEADER_LENGTH) : m_thisFrame.frameSize);
       if (pBuf.Length < nBytesToCopyIntoDestinationBuffer)
         pBuf = new byte[nBytesToCopyIntoDestinationBuffer];
       // except that if we make a change to pBuf, we must pass it back!
@@ -285,7 +285,7 @@ namespace Evtalor.AAXSDKNet
       if (m_ADTSHeaders == true)
       {
         GetADTSHeader((ushort)m_thisFrame.frameSize, ref pBuf, 0);
-        byteOffsetIntoBufferToCopyAudioData = 7;
+        byteOffsetIntoBufferToCopyAudioData = ADTS_HEADER_LENGTH;
       }
 
       // Seek to proper location and read data into memory
@@ -818,11 +818,11 @@ namespace Evtalor.AAXSDKNet
 
       if (sdur != 0)
       {
-        uint num1 = ((ulTimeStamp >> 16) * tsMul);
-        uint num2 = ((ulTimeStamp & 0xffff) * tsMul);
-        uint num3 = (((num1 % sdur) << 16) + (num2 % sdur));
+        uint scaledHigh = (ulTimeStamp >> 16) * tsMul;
+        uint scaledLow = (ulTimeStamp & 0xffff) * tsMul;
+        uint remainders = ((scaledHigh % sdur) << 16) + (scaledLow % sdur);
 
-        frameNumber = ((num1 / sdur) << 16) + (num2 / sdur) + (num3 / sdur);
+        frameNumber = ((scaledHigh / sdur) << 16) + (scaledLow / sdur) + (remainders / sdur);
       }
 
       return frameNumber;
@@ -847,15 +847,15 @@ namespace Evtalor.AAXSDKNet
     public bool AAXGetSynchronizedImages()
     {
       bool fSyncImages;
-      uint ulOffset = 0;
-      uint ulStartTime = 0;
-      uint ulStartIndex = 0;
+      uint ulLocale = 0;
+      uint ulValueType = 0;
+      uint ulValueOffset = 0;
       uint cbLength = 0;
 
       // Try looking for a syncImage tag which indivates whether the chapter
       // images should sync up with the audio or just play
 
-      if (!CMetadata.GetMetadataByNameMPEG4(this, new TAG(0x61, 0x73, 0x79, 0x69), ref ulOffset, ref ulStartTime, ref ulStartIndex, ref cbLength))
+      if (!CMetadata.GetMetadataByNameMPEG4(this, new TAG(0x61, 0x73, 0x79, 0x69), ref ulLocale, ref ulValueType, ref ulValueOffset, ref cbLength))
         fSyncImages = false;
       else
         fSyncImages = true;
@@ -914,15 +914,15 @@ namespace Evtalor.AAXSDKNet
 
     public override void GetCoverArtInfo(out uint pulOffset, out uint cbLength)
     {
-      uint ulStartIndex = 0;
+      uint ulValueType = 0;
       // Save current position so we can restore at the end.
       Stream stream = m_pFile; //our simplified access steam 
       long curPos = stream.Position;
 
-      uint cfile = 0;
+      uint ulLocale = 0;
       pulOffset = 0;
       cbLength = 0;
-      if (!CMetadata.GetMetadataByNameMPEG4(this, CMetadata.AUD_TAG_COVER_ART, ref cfile, ref ulStartIndex, ref pulOffset, ref cbLength))
+      if (!CMetadata.GetMetadataByNameMPEG4(this, CMetadata.AUD_TAG_COVER_ART, ref ulLocale, ref ulValueType, ref pulOffset, ref cbLength))
       {
         stream.Seek(curPos, SeekOrigin.Begin);
         throw new NotSupportedException();
@@ -945,13 +945,13 @@ namespace Evtalor.AAXSDKNet
 
           byte[] bytes = new byte[cbLength];
           //we're not sure if we're at the right position in the file or not
-          long secretPos = m_pFile.Position;
+          long audioPos = m_pFile.Position;
           m_pFile.Seek(ulOffset, SeekOrigin.Begin);
           Utilities.ReadFully(m_pFile, bytes, 0, (int)cbLength);
           pStream.Write(bytes, 0, (int)cbLength);
 
           //return audio position so we are back where we came from.
-          m_pFile.Seek(secretPos, SeekOrigin.Begin);
+          m_pFile.Seek(audioPos, SeekOrigin.Begin);
 
 
         return cbLength;

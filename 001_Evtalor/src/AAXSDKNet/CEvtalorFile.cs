@@ -163,7 +163,7 @@ namespace Evtalor.AAXSDKNet
             throw new AAXSDKException(result);
         }
 
-        uint GetSampleTime_New(CsttsAtom.STTS_ENTRY[] sttsEntries, uint ulFrameSize, uint ulSampleIndex)
+        uint GetSampleTime(CsttsAtom.STTS_ENTRY[] sttsEntries, uint ulFrameSize, uint ulSampleIndex)
         {
             uint sampleCount = 0;
             uint ulTimeStamp = 0;
@@ -212,7 +212,7 @@ namespace Evtalor.AAXSDKNet
             var chaptersOffsetsTimes    = new uint[ulNumSamples];
             for (uint index = 0; index < ulNumSamples; index++)
             {
-                chaptersOffsetsTimes[index] = GetSampleTime_New(sttsEntries, m_ulSampleDuration, index);
+                chaptersOffsetsTimes[index] = GetSampleTime(sttsEntries, m_ulSampleDuration, index);
             }
 
             ReadChapterTitles(pInputFile, lCurTrakHead, trackSize, chaptersOffsetsTimes);
@@ -236,25 +236,25 @@ namespace Evtalor.AAXSDKNet
             }
 
             // Get and read udta atom in chapter track
-            var ptr = CAtom.SeekAtom(stream, startOffset, startOffset + trackSize, "udta");
-            if (ptr == null) return;
+            var atom = CAtom.SeekAtom(stream, startOffset, startOffset + trackSize, "udta");
+            if (atom == null) return;
             // Get and read meta atom in chapter track
-            ptr = CAtom.SeekAtom(stream, stream.Position, stream.Position + ptr.GetSize() - CAtom.SizeOfAtomTypeAndSize, "meta");
-            if (ptr == null)
+            atom = CAtom.SeekAtom(stream, stream.Position, stream.Position + atom.GetSize() - CAtom.SizeOfAtomTypeAndSize, "meta");
+            if (atom == null)
             {
                 return;
             }
 
             // Skip version if present may (but does not have to) be followed by
             // "hdlr" atom in mp4
-            ptr = CAtom.SeekAtom(stream, stream.Position + CAtom.SizeOfAtomVersion, stream.Position + ptr.GetSize() - (CAtom.SizeOfAtomTypeAndSize + CAtom.SizeOfAtomVersion), "ilst");
-            if (ptr == null)
+            atom = CAtom.SeekAtom(stream, stream.Position + CAtom.SizeOfAtomVersion, stream.Position + atom.GetSize() - (CAtom.SizeOfAtomTypeAndSize + CAtom.SizeOfAtomVersion), "ilst");
+            if (atom == null)
             {
                 return;
             }
 
             var ilstDataEnd = stream.Position;
-            var ilstEnd = ilstDataEnd + ptr.GetSize() - CAtom.SizeOfAtomTypeAndSize;
+            var ilstEnd = ilstDataEnd + atom.GetSize() - CAtom.SizeOfAtomTypeAndSize;
 
             var titles = new List<string>();
 
@@ -314,7 +314,7 @@ namespace Evtalor.AAXSDKNet
                 string subtitle      = null;
                 string title         = titles.Count > i ? titles[i] : null;
                 var timestampInMS   = CalcAudioTimeStamp(chaptersOffsetsTimes[i]);
-                var chapter         = new CChapteInfo((int)i, chaptersOffsetsTimes[i], timestampInMS, title, subtitle);
+                var chapter         = new CChapteInfo(i, chaptersOffsetsTimes[i], timestampInMS, title, subtitle);
                 Chapters.Add(chapter);
             }
 
@@ -770,7 +770,7 @@ namespace Evtalor.AAXSDKNet
                     }
 
                     if (pSTTSEntries != null)
-                        curTimeStamp        = GetSampleTime_New(pSTTSEntries, m_ulSampleDuration, skipSampleCount);
+                        curTimeStamp        = GetSampleTime(pSTTSEntries, m_ulSampleDuration, skipSampleCount);
 
                     frameInfo.timeStamp     = CalcAudioTimeStamp(curTimeStamp);
                     frameInfo.frameOffset   = frameChunkOffset;
@@ -861,7 +861,7 @@ namespace Evtalor.AAXSDKNet
             pSTTSEntries = pSTTS.GetEntries();
 
             if (pSTTSEntries != null)
-                curTimeStamp = GetSampleTime_New(pSTTSEntries, m_ulSampleDuration, ulFrameNum);
+                curTimeStamp = GetSampleTime(pSTTSEntries, m_ulSampleDuration, ulFrameNum);
 
             var pSTSC = (CstscAtom)CAtom.SeekAtom(pInputStream, stblAtomStart, stblAtomEnd, "stsc");
             pSTSC.Read(pInputStream, this);
@@ -1015,7 +1015,7 @@ namespace Evtalor.AAXSDKNet
             ushort adtsHeaderBufferFullness = 0x7FF;
 		    byte adtsHeaderRawDataBlocksMinusOne  = 0;
 
-            ADTSHeader = new byte[7];
+            ADTSHeader = new byte[ADTS_HEADER_LENGTH];
 
             // Fill in ADTS data
             ADTSHeader[0] = 0xFF;
@@ -1248,17 +1248,13 @@ namespace Evtalor.AAXSDKNet
 
         public Metadata GetMetadata(TAG szNameTag)
         {
-            uint datalen = 0;
+            uint locale = 0;
             uint fileOffset = 0;
             uint foundType = 0;
             uint metaLength = 0;
-            Stream stream = m_pFile;
             Metadata metadata = null;
 
-            // record old position
-            uint oldFileOffset = (uint)m_pFile.Position;
-
-            if (CMetadata.GetMetadataByNameMPEG4(this, szNameTag, ref datalen, ref foundType, ref fileOffset, ref metaLength) == false)
+            if (CMetadata.GetMetadataByNameMPEG4(this, szNameTag, ref locale, ref foundType, ref fileOffset, ref metaLength) == false)
                 return null;
 
             m_pFile.Seek(fileOffset, SeekOrigin.Begin);
