@@ -19,7 +19,7 @@ namespace ValsaRex
         /// <summary>The service name</summary>
         public const string AppServiceName = "CommunicationService";
         /// <summary>
-        /// Not used in the code shown here; value 560.
+        /// Fixed length in bytes of the activation data block.
         /// </summary>
         public const int ActivationDataSize = 560;
     }

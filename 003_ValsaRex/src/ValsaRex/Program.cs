@@ -65,7 +65,7 @@ namespace ValsaRex
         private static async void ThreadProc()
         {
             _connection = new AppServiceConnection();
-            _connection.AppServiceName = "CommunicationService";   // Match AppService name declared in the manifest published by the UWP app.
+            _connection.AppServiceName = Constants.AppServiceName;   // Match AppService name declared in the manifest published by the UWP app.
             _connection.PackageFamilyName = Package.Current.Id.FamilyName;
             _connection.RequestReceived += Connection_RequestReceived;
             _connection.ServiceClosed += Connection_ServiceClosed;
@@ -81,7 +81,7 @@ namespace ValsaRex
             }
 
             // This tells the other side the helper is ready to receive requests.
-            ValueSet message = new ValueSet { { "CurrentStatus", "Initialized" } };
+            ValueSet message = new ValueSet { { Constants.CurrentStatusKey, Constants.AppServiceInitialized } };
             await _connection.SendMessageAsync(message);
             LogDebug("ValsaRex: CurrentStatus sent");
         }
@@ -110,7 +110,7 @@ namespace ValsaRex
                     {
                         // The deferral keeps the request open after this handler returns. It is
                         // completed only after the response is sent from the worker thread.
-                        var defferal = args.GetDeferral();
+                        var deferral = args.GetDeferral();
 
                         // Each command runs on its own thread so the event handler returns at
                         // once. Several requests can therefore run at the same time against the
@@ -136,8 +136,8 @@ namespace ValsaRex
 
                             // A null response from a command is sent as an empty string under the
                             // "Response" key.
-                            await args.Request.SendResponseAsync(new ValueSet { {"Response", response ?? string.Empty} });
-                            defferal.Complete();
+                            await args.Request.SendResponseAsync(new ValueSet { {Constants.ResponseKey, response ?? string.Empty} });
+                            deferral.Complete();
                         });
                         commandProcessingThread.Start();
                     }

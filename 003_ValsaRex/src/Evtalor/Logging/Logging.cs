@@ -367,8 +367,8 @@ namespace Evtalor.Logging
         }
         private void WriteLine(string str)
         {
-            var res = new UTF8Encoding();
-            byte[] bytes = res.GetBytes(str + Environment.NewLine);
+            var encoding = new UTF8Encoding();
+            byte[] bytes = encoding.GetBytes(str + Environment.NewLine);
             // Callers must ensure that _logStream is open, which GetStream does before any write.
             _logStream.Write(bytes, 0, bytes.Length);
         }

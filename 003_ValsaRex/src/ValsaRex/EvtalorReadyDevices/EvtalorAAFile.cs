@@ -58,7 +58,7 @@ namespace ValsaRex.EvtalorReadyDevices
         {
             var numFields = Evtalor.AAXSDKNet.Utilities.ReadULong(stream);
 
-            for (int index = 0; index < (long)numFields; index++)
+            for (int index = 0; index < numFields; index++)
             {
                 var fieldType = Evtalor.AAXSDKNet.Utilities.ReadByte(stream);
 
@@ -164,7 +164,7 @@ namespace ValsaRex.EvtalorReadyDevices
 
             var treeSize = Evtalor.AAXSDKNet.Utilities.ReadULong(stream);
             var rootSize = Evtalor.AAXSDKNet.Utilities.ReadULong(stream);
-            if ((long)treeSize != stream.Length)
+            if (treeSize != stream.Length)
             {
                 return null;
             }
@@ -173,7 +173,7 @@ namespace ValsaRex.EvtalorReadyDevices
             stream.Seek(4, SeekOrigin.Current);
 
             // Process each section header
-            for (int index = 0; index < (long)numSections; index++)
+            for (int index = 0; index < numSections; index++)
             {
 
                 SectionData sectionData = new SectionData();

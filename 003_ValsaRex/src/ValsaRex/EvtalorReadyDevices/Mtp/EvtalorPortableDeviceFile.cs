@@ -17,8 +17,6 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
         /// </summary>
         public static EvtalorPortableDeviceFile Create(IPortableDeviceValues values, IPortableDeviceProperties properties, IPortableDeviceKeyCollection keys, string objectId, string name, string parentId)
         {
-            var fileName = GetStringValueNoThrow(values, MtpConstants.PropertyOriginalFileName);
-
             var objectFormat = GetGuidValueNoThrow(values, MtpConstants.ObjectFormatPropertyKey);
             // A failed format read yields Guid.Empty, which never matches, so unreadable objects
             // are skipped as well.
@@ -27,7 +25,7 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
 
             var productId = GetProductId(values);
             var playbackPos = GetPlaybackPos(values);
-            var dur = GetDuration(values);
+            var duration = GetDuration(values);
 
             var size = GetSize(values);
 
@@ -36,7 +34,7 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
                 Path = parentId,
                 ProductId = productId,
                 PlaybackPos = playbackPos,
-                Duration = dur,
+                Duration = duration,
                 Size = size,
             };
         }

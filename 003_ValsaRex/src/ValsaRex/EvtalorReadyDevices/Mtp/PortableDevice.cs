@@ -106,22 +106,21 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
         {
             // Expects the storage\parent\object form built in GetDeviceInfo and returns the last
             // element, the object's id.
-            string[] stringArray1 = path.Split(System.IO.Path.DirectorySeparatorChar);
-            string stringPID = stringArray1[stringArray1.Length - 1];
-            return stringPID;
+            string[] pathElements = path.Split(System.IO.Path.DirectorySeparatorChar);
+            return pathElements[pathElements.Length - 1];
         }
 
         public void DeleteFile(string path)
         {
             // The last element of the path is passed as the object to delete.
-            var stringPID = GetObjectIdFromPath(path);
+            var objectId = GetObjectIdFromPath(path);
 
             _device.Content(out IPortableDeviceContent pContent);
 
             // Properties
             tag_inner_PROPVARIANT oProperty = new tag_inner_PROPVARIANT();
 
-            StringToPropVariant(stringPID, out oProperty);
+            StringToPropVariant(objectId, out oProperty);
 
             // Object IDs
             var oObjectIDs = (new PortableDeviceTypesLib.PortableDevicePropVariantCollectionClass()) as IPortableDevicePropVariantCollection;
@@ -311,7 +310,7 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
         {
             // "DEVICE" is the object id of the device root, and its children are the storage
             // areas.
-            var root = new PortableDeviceRootFolder("DEVICE", "DEVICE");
+            var root = new PortableDeviceRootFolder(MtpConstants.DeviceObjectId, "DEVICE");
             content.EnumObjects(0, root.Id, null, out IEnumPortableDeviceObjectIDs objectIds);
             uint fetched = 0;
             do
@@ -332,8 +331,8 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
         {
             _device.Content(out IPortableDeviceContent content);
             content.Properties(out IPortableDeviceProperties properties);
-            properties.GetSupportedProperties("DEVICE", out IPortableDeviceKeyCollection deviceKeys);
-            properties.GetValues("DEVICE", deviceKeys, out IPortableDeviceValues deviceValues);
+            properties.GetSupportedProperties(MtpConstants.DeviceObjectId, out IPortableDeviceKeyCollection deviceKeys);
+            properties.GetValues(MtpConstants.DeviceObjectId, deviceKeys, out IPortableDeviceValues deviceValues);
             // A failed activation read leaves ActivationData null, but device info is still filled
             // in and true is returned.
             deviceInfo.ActivationData = GetActivationData(out int result);
@@ -367,15 +366,15 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
                     storageInfo.TitlesList = new List<EvtalorReadyDeviceTitle>();
                     foreach (var fileObject in f.Files)
                     {
-                        var device = (EvtalorPortableDeviceFile)fileObject;
+                        var file = (EvtalorPortableDeviceFile)fileObject;
                         var title = new EvtalorReadyDeviceTitle
                         {
-                            Title = device.Name,
-                            ProductId = device.ProductId,
-                            Size = (long)device.Size,
-                            CurrentPosition = device.PlaybackPos,
-                            Path = $"{folder.Id}{System.IO.Path.DirectorySeparatorChar}{device.Path}{System.IO.Path.DirectorySeparatorChar}{device.Id}",
-                            Duration = device.Duration
+                            Title = file.Name,
+                            ProductId = file.ProductId,
+                            Size = (long)file.Size,
+                            CurrentPosition = file.PlaybackPos,
+                            Path = $"{folder.Id}{System.IO.Path.DirectorySeparatorChar}{file.Path}{System.IO.Path.DirectorySeparatorChar}{file.Id}",
+                            Duration = file.Duration
                         };
                         storageInfo.TitlesList.Add(title);
                     }
@@ -524,7 +523,7 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
             // part. For example, "S1\books\a.aax" creates or looks up "books" under S1 before
             // writing "a.aax".
             if (parts.Length <= 2)
-                parentId = $"{parts[0]}";
+                parentId = parts[0];
             else
             {
                 pContent.Properties(out properties);
@@ -533,7 +532,7 @@ namespace ValsaRex.EvtalorReadyDevices.Mtp
                 {
                     if(childPath != null)
                         childPath += $"{System.IO.Path.DirectorySeparatorChar}";
-                    childPath += $"{parts[i]}";
+                    childPath += parts[i];
                 }
                 parentId = GetChildFolder(pContent, parts[0], properties, childPath, true);
             }
