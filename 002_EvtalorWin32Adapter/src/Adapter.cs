@@ -665,11 +665,11 @@ namespace EvtalorWin32Adapter
             {
                 if(idStrings[i].Contains("VID") && idStrings[i].Contains("PID"))
                 {
-                    string vidStrings = idStrings[i].Split('&')[0];
-                    string pidStrings = idStrings[i].Split('&')[1];
+                    string vidString = idStrings[i].Split('&')[0];
+                    string pidString = idStrings[i].Split('&')[1];
                             
-                    string idVendor = vidStrings.Split('_')[1];
-                    string idProduct = pidStrings.Split('_')[1];
+                    string idVendor = vidString.Split('_')[1];
+                    string idProduct = pidString.Split('_')[1];
                     return idProduct.Equals(Convert.ToString(productId, 16), StringComparison.CurrentCultureIgnoreCase) && idVendor.Equals(Convert.ToString(vendorId, 16), StringComparison.CurrentCultureIgnoreCase);
                 }
             }
