@@ -614,7 +614,7 @@ namespace Evtalor.AAXSDKNet
             endOffset = nextTrackHead - atomHeadSz + atomSize;
         }
 
-        #region O-BagelFormat
+        #region MPEG4 format
         void ReadAnchorTrack(Stream pInputFile, uint stblHead)
         {
             // Cursor File
@@ -803,7 +803,7 @@ namespace Evtalor.AAXSDKNet
             frameInfo = _syncImages[ulFrameNum];
             return true;
         }
-        #region O-BagelFormat
+        #region MPEG4 format
         protected IEvtalorFrameInfo GetFrameInfoMPEG4(TAG ulFrameType, uint ulFrameNum)
         {
             Stream pInputStream = m_pFile;
